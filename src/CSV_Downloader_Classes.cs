@@ -68,6 +68,152 @@ namespace WSDA_Data_Downloader
         }
     }
 
+    /// <summary>
+    /// One stretch of a channel at one sample rate, with the state of its download: the bin times
+    /// to read, the current bin and how far the partition has been written. Times are nanoseconds.
+    /// </summary>
+    class Partition
+    {
+        private Channel m_parentChannel;
+        private long m_startTime;
+        private long m_endTime;
+        private string m_sampleRateType;
+        private Int32 m_sampleRate;
+        private Bin m_bin;
+        private List<string> m_binTimes;
+        private int m_binTimesIndex;
+        private bool m_doneGettingBinTimes;
+        private bool m_finished;
+        private bool m_doneWritingData;
+        private bool m_gotFirstTS;
+        private double m_progress;
+
+        public Partition(Channel parentChannel)
+        {
+            m_parentChannel = parentChannel;
+            m_binTimes = new List<string>();
+            ResetPartitionInfo();
+        }
+
+        /// <summary>
+        /// Clears the per-download state. startTime and endTime are kept.
+        /// </summary>
+        public void ResetPartitionInfo()
+        {
+            m_binTimes.Clear();
+            m_binTimesIndex = 0;
+            m_doneGettingBinTimes = false;
+            m_finished = false;
+            m_doneWritingData = false;
+            m_gotFirstTS = false;
+            m_progress = 0.0;
+            m_bin = new Bin();
+        }
+
+        public Channel parentChannel
+        {
+            get { return m_parentChannel; }
+        }
+
+        public long startTime
+        {
+            get { return m_startTime; }
+            set { m_startTime = value; }
+        }
+
+        public long endTime
+        {
+            get { return m_endTime; }
+            set { m_endTime = value; }
+        }
+
+        public string sampleRateType
+        {
+            get { return m_sampleRateType; }
+            set { m_sampleRateType = value; }
+        }
+
+        public Int32 sampleRate
+        {
+            get { return m_sampleRate; }
+            set { m_sampleRate = value; }
+        }
+
+        public Bin bin
+        {
+            get { return m_bin; }
+        }
+
+        public List<string> binTimes
+        {
+            get { return m_binTimes; }
+        }
+
+        public void AddBinTime(string binTime)
+        {
+            m_binTimes.Add(binTime);
+        }
+
+        public int binTimesIndex
+        {
+            get { return m_binTimesIndex; }
+            set { m_binTimesIndex = value; }
+        }
+
+        public bool doneGettingBinTimes
+        {
+            get { return m_doneGettingBinTimes; }
+            set { m_doneGettingBinTimes = value; }
+        }
+
+        public bool finished
+        {
+            get { return m_finished; }
+            set { m_finished = value; }
+        }
+
+        public bool doneWritingData
+        {
+            get { return m_doneWritingData; }
+            set { m_doneWritingData = value; }
+        }
+
+        public bool gotFirstTS
+        {
+            get { return m_gotFirstTS; }
+        }
+
+        public double progress
+        {
+            get { return m_progress; }
+        }
+
+        /// <summary>
+        /// Sets progress to how far time has come from startTime to endTime, in percent.
+        /// </summary>
+        public void UpdateProgress(long time)
+        {
+            if (m_endTime == m_startTime)
+                m_progress = 100.0;
+            else
+                m_progress = 100.0 * (time - m_startTime) / (m_endTime - m_startTime);
+        }
+
+        /// <summary>
+        /// The end time in bin-time units (microseconds), rounded up so that no sample up to
+        /// endTime falls past it.
+        /// </summary>
+        public long FindEndBinTime()
+        {
+            return (m_endTime + 999) / 1000;
+        }
+
+        public string GetSampleRateString()
+        {
+            return m_sampleRate + " " + m_sampleRateType;
+        }
+    }
+
     static class Program
     {
         /// <summary>

@@ -762,11 +762,11 @@ namespace WSDA_Data_Downloader
             // The Unix epoch, with Kind left unspecified, so the time is printed exactly as stored
             // and never converted to local time.
             DateTime frameTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            double ts = Convert.ToDouble(timestamp) / 1000000000.0;
+            long ts = timestamp / 1000000000;
             frameTime = frameTime.AddSeconds(ts);
-            // Timestamps are in nanoseconds. The fraction comes from the integer remainder,
-            // because the double seconds value cannot hold nanosecond precision. For example,
-            // 1500000000123 gives 1500 s and ".000000123".
+            // Timestamps are in nanoseconds. The whole seconds and the fraction both come from the
+            // integer value, because a double seconds value cannot hold nanosecond precision. For
+            // example, 1500000000123 gives 1500 s and ".000000123".
             long remainder = timestamp % 1000000000;
             string subSec = remainder.ToString().PadLeft(9, '0');
 

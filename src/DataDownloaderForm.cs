@@ -212,7 +212,7 @@ namespace WSDA_Data_Downloader
             bool valid = false;
 
             // Null or empty text is rejected before parsing. TryParse accepts both IPv4 and IPv6
-            // text.
+            // text, and also shorthand IPv4 such as "1.2.3", so IPv4 text must have all four parts.
             if (String.IsNullOrEmpty(ipAddress))
             {
                 valid = false;
@@ -221,7 +221,8 @@ namespace WSDA_Data_Downloader
             {
                 IPAddress address;
 
-                valid = IPAddress.TryParse(ipAddress, out address);
+                valid = IPAddress.TryParse(ipAddress, out address) &&
+                    (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || ipAddress.Split('.').Length == 4);
             }
 
             return valid;
