@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Xml;
 using System.IO;
+using System.Globalization;
 
 namespace WSDA_Data_Downloader
 {
@@ -155,19 +156,21 @@ namespace WSDA_Data_Downloader
                         string upperThresh = "";
 
                         // The following values are optional in the config file and may not exist
-                        // an empty string should be taken to mean null
+                        // an empty string should be taken to mean null. Each one is read on its
+                        // own, so a missing or malformed value leaves only itself at its default.
                         try
                         {
-                            unit = channel["unit"].InnerText;
-                            unitSymbol = channel["unitSymbol"].InnerText;
-                            String slopeVal = channel["slope"].InnerText;
-                            if (slopeVal != "")
-                                slope = Single.Parse(slopeVal);
-                            String offsetVal = channel["offset"].InnerText;
-                            if (offsetVal != "")
-                                offset = Single.Parse(offsetVal);
-                            lowerThresh = channel["lower"].InnerText;
-                            upperThresh = channel["upper"].InnerText;
+                            unit = OptionalText(channel, "unit");
+                            unitSymbol = OptionalText(channel, "unitSymbol");
+                            Single parsed;
+                            String slopeVal = OptionalText(channel, "slope");
+                            if (Single.TryParse(slopeVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+                                slope = parsed;
+                            String offsetVal = OptionalText(channel, "offset");
+                            if (Single.TryParse(offsetVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+                                offset = parsed;
+                            lowerThresh = OptionalText(channel, "lower");
+                            upperThresh = OptionalText(channel, "upper");
                         }
                         catch (Exception e)
                         {
@@ -243,6 +246,15 @@ namespace WSDA_Data_Downloader
             return 0;
         }
 
+        /// <summary>
+        /// The text of an optional element, or "" when the channel doesn't have it.
+        /// </summary>
+        private static string OptionalText(XmlNode channel, string name)
+        {
+            XmlElement element = channel[name];
+            return element == null ? "" : element.InnerText;
+        }
+
         public Int32 SortChannelsBySensor(Channel ch1, Channel ch2)
         {
             Int32 index1, index2;
@@ -279,7 +291,8 @@ namespace WSDA_Data_Downloader
         {
             
             // The bin times for a partition are built on first use. If the build gives none,
-            // doneGettingBinTimes stops it from being requested again.
+            // doneGettingBinTimes stops it from being requested again, and the partition ends with
+            // an empty bin and nothing to write.
             Int32 numTimesRetrieved = part.binTimes.Count;
             int binTimesIndex = part.binTimesIndex;
             int maxIndexAvailable = numTimesRetrieved - 1;
@@ -305,6 +318,12 @@ namespace WSDA_Data_Downloader
 
                 part.doneGettingBinTimes = true;
 
+                if (part.binTimes.Count == 0)
+                {
+                    part.bin.data = new MemoryStream();
+                    part.doneWritingData = true;
+                    return -1;
+                }
             }
 
             binTime = part.binTimes[binTimesIndex];
@@ -326,6 +345,7 @@ namespace WSDA_Data_Downloader
             if (reader.EndOfStream)
             {
                 part.doneGettingBinTimes = true;
+                reader.Close();
                 return 0;
             }
 
@@ -352,6 +372,7 @@ namespace WSDA_Data_Downloader
                 part.AddBinTime(line);
             }
 
+            reader.Close();
             return 0;
         }
 
@@ -391,7 +412,9 @@ namespace WSDA_Data_Downloader
                         else
                         {
                             // FETCH DATA, ADD TO CURRENT BIN
-                            FillPartitionData(part);
+                            Int32 fillResult = FillPartitionData(part);
+                            if (fillResult != 0)
+                                return fillResult;
                         }
                     }
                 }
@@ -412,9 +435,9 @@ namespace WSDA_Data_Downloader
             {
                 long length = partition.bin.data.Length;
                 long pos = partition.bin.data.Position;
-                // Keep the current stream while it has unread bytes, so a fetch never throws data
-                // away.
-                if (length != 0 && pos < length)
+                // Keep the current stream while it has a whole unread record, so a fetch never
+                // throws data away.
+                if (length != 0 && pos <= length - 12)
                 {
                     shouldExtractData = false;
                 }
@@ -427,9 +450,8 @@ namespace WSDA_Data_Downloader
             {
                 MemoryStream nextMem = new MemoryStream();
                 Int32 errValue = m_DeviceComm.GetBinDataFromZip(partition, partition.bin.binTime, ref nextMem);
-                // Only a timeout is passed up. On any other error the stream that came back is
-                // installed anyway.
-                if (errValue == DataCollector.REQUEST_TIMEOUT)
+                // Any error is passed up, and the stream that came back is not installed.
+                if (errValue != 0)
                 {
                     return errValue;
                 }
@@ -495,11 +517,18 @@ namespace WSDA_Data_Downloader
 
         public Int32 WriteNextLine(Sensor sensor)
         {
-            GetNextBinTimesAndData(sensor);
+            Int32 binsResult = GetNextBinTimesAndData(sensor);
             if (m_bgWorker.CancellationPending)
             {
                 sensor.CloseTextWriter();
                 return THREAD_CANCELED;
+            }
+
+            // A bin that could not be fetched stops the sensor before its download is complete.
+            if (binsResult != 0)
+            {
+                sensor.CloseTextWriter();
+                return binsResult;
             }
 
             long timeToWrite = FindTimestampToWrite(sensor);
@@ -634,13 +663,13 @@ namespace WSDA_Data_Downloader
                             // and they are parsed again for every value written.
                             if (chan.lowerThreshold != "")
                             {
-                                Single lowerThresh = Single.Parse(chan.lowerThreshold);
+                                Single lowerThresh = Single.Parse(chan.lowerThreshold, CultureInfo.InvariantCulture);
                                 if (curVal < lowerThresh)
                                     lowerThreshold = true;
                             }
                             if (chan.upperThreshold != "")
                             {
-                                Single upperThresh = Single.Parse(chan.upperThreshold);
+                                Single upperThresh = Single.Parse(chan.upperThreshold, CultureInfo.InvariantCulture);
                                 if (curVal > upperThresh)
                                     upperThreshold = true;
                             }
@@ -649,7 +678,7 @@ namespace WSDA_Data_Downloader
                         partitionFound = true;
                         hasData = true;
                         tempString += del;
-                        tempString += curVal;
+                        tempString += curVal.ToString(CultureInfo.InvariantCulture);
                     }
                 }
                 // Adds an empty cell so later channels stay in their own columns.
@@ -770,7 +799,7 @@ namespace WSDA_Data_Downloader
             long remainder = timestamp % 1000000000;
             string subSec = remainder.ToString().PadLeft(9, '0');
 
-            string frameTimeString = frameTime.ToString("MM/dd/yy HH:mm:ss") + "." + subSec;
+            string frameTimeString = frameTime.ToString("MM/dd/yy HH:mm:ss", CultureInfo.InvariantCulture) + "." + subSec;
 
             return frameTimeString;
         }

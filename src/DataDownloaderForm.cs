@@ -337,8 +337,10 @@ namespace WSDA_Data_Downloader
                     else
                     {
                         // A cancelled dialog leaves the controls unchanged and starts nothing.
+                        folderDialog.Dispose();
                         return;
                     }
+                    folderDialog.Dispose();
 
                     if (!Directory.Exists(userFolderPath))
                     {

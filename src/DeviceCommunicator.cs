@@ -176,6 +176,10 @@ namespace WSDA_Data_Downloader
                     e.Cancel = true;
                     return;
                 }
+
+                // Any other end before the sensor is complete is a bin that could not be fetched.
+                if (!sen.downloadComplete)
+                    throw new WebException("Could not get the data of Sensor " + sen.name + " from the WSDA.");
             }
         }
 
@@ -211,7 +215,9 @@ namespace WSDA_Data_Downloader
         public void buildPartitionBins(Partition part)
         {
             // Bin times are in microseconds; the reply lists every bin from the partition's start.
-            m_dataCollector.RequestNextBinTimes(part, (part.startTime / 1000).ToString());
+            // A failed request stops the download, so the partition isn't taken as empty.
+            if (m_dataCollector.RequestNextBinTimes(part, (part.startTime / 1000).ToString()) != 0)
+                throw new WebException("Could not get the bin times of Sensor " + part.parentChannel.parentSensor.name + " from the WSDA.");
         }
 
         public Int32 NextBinTime(Partition part, string startTime, ref Stream respStream)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace WSDA_Data_Downloader
@@ -236,8 +237,8 @@ namespace WSDA_Data_Downloader
                         // get no row.
                         headerString += delim;
                         headerString += local_ch.name + delim;
-                        headerString += local_ch.slope + delim;
-                        headerString += local_ch.offset + delim;
+                        headerString += local_ch.slope.ToString(CultureInfo.InvariantCulture) + delim;
+                        headerString += local_ch.offset.ToString(CultureInfo.InvariantCulture) + delim;
                         headerString += local_ch.lowerThreshold + delim;
                         headerString += local_ch.upperThreshold + delim;
                         headerString += local_ch.unit + delim;

@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,12 +34,14 @@ namespace DataDownloader.Tests
             m_dir = Path.Combine(Path.GetTempPath(), "downloader-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
             // Sensor 10 comes before sensor 2 and channel b before a, so the list shows the sort; z
-            // changes its rate.
+            // changes its rate, has a partition with no samples left and a slope alone.
             string data = "<sensors>" +
-                Sensor("10", Channel("z", "", Partition(1, T + 8000000000, "1", T + 9000000000, "2") +
+                Sensor("10", Channel("z", "<slope>2</slope>", Partition(1, T + 8000000000, "1", T + 9000000000, "2") +
+                    "<partition><startTime>" + (T + 9500000000) + "</startTime><endTime>" + (T + 9600000000) + "</endTime>" +
+                    "<sampleRateType>Hz</sampleRateType><sampleRate>3</sampleRate></partition>" +
                     Partition(2, T + 10000000000, "3", T + 10500000000, "3.5", T + 11000000000, "4"))) +
                 Sensor("2",
-                    Channel("b", "<unit>volts</unit><unitSymbol>V</unitSymbol><slope>2</slope><offset>1</offset><lower>0</lower><upper>5</upper>",
+                    Channel("b", "<unit>volts</unit><unitSymbol>V</unitSymbol><slope>2</slope><offset>0.5</offset><lower>0</lower><upper>5</upper>",
                         Partition(1, T + 9000000000, "1", T + 10000000000, "3", T + 11000000000, "-1")),
                     Channel("a", "", Partition(2, T + 9000000000, "0.5", T + 9500000000, "1.5", T + 10000000000, "2.5", T + 10500000000, "3.5"))) +
                 "</sensors>";
@@ -225,17 +229,56 @@ namespace DataDownloader.Tests
         [Fact]
         public void DownloadAppliesCalibrationAndFlagsTheLimits()
         {
-            Connect(Address, "secret");
-            WaitFor(() => Status == "Ready.");
-            StartDownload(true, 1);
-            WaitForDownload("Download complete.");
+            // A culture with a decimal comma changes neither the device's numbers nor the file's.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Connect(Address, "secret");
+                WaitFor(() => Status == "Ready.");
+                StartDownload(true, 1, 2);
+                WaitForDownload("Download complete.");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal(new[] {
                 "Timestamp (GMT),b,",
-                "11/14/23 22:13:29.000000000,3",
-                "11/14/23 22:13:30.000000000,7,,Upper Limit Exceeded",
-                "11/14/23 22:13:31.000000000,-1,Lower Limit Exceeded",
+                "11/14/23 22:13:29.000000000,2.5",
+                "11/14/23 22:13:30.000000000,6.5,,Upper Limit Exceeded",
+                "11/14/23 22:13:31.000000000,-1.5,Lower Limit Exceeded",
             }, Rows("Sensor 2.csv"));
+            Assert.Contains(",b,2,0.5,0,5,volts,V", File.ReadAllLines(Path.Combine(m_dir, "Sensor 2.csv")));
+            Assert.Equal(new[] { "2", "4", "6", "7", "8" }, Rows("Sensor 10.csv").Skip(1).Select(row => row.Split(',')[1]));
+        }
+
+        [Fact]
+        public void AFetchReplacesAPartlyReadBinAndPassesUpItsError()
+        {
+            DeviceCommunicator comm = new DeviceCommunicator(Address, "admin", "secret", m_form);
+            DataCollector collector = new DataCollector(m_form, comm);
+            collector.bgWorker = new BackgroundWorker();
+            Channel channel = new Channel("a");
+            channel.parentSensor = new WSDA_Data_Downloader.Sensor("2");
+            Partition part = new Partition(channel);
+            part.sampleRateType = "Hz";
+            part.sampleRate = 2;
+
+            // 11 bytes are left of the current bin: the next one, with samples at 9 and 9.5 s, is
+            // fetched.
+            part.bin.binTime = (T / 1000).ToString();
+            part.bin.data = new MemoryStream(new byte[11]);
+            Assert.Equal(0, collector.FillPartitionData(part));
+            Assert.Equal(24, part.bin.data.Length);
+
+            // There is no bin at 20 s: the error comes back and the read bin is kept.
+            part.bin.data.Position = 24;
+            part.bin.binTime = ((T + 20000000000) / 1000).ToString();
+            Assert.NotEqual(0, collector.FillPartitionData(part));
+            Assert.Equal(24, part.bin.data.Length);
         }
 
         [Fact]
@@ -279,6 +322,10 @@ namespace DataDownloader.Tests
             WaitFor(() => Status != "Clearing WSDA Data...");
             Assert.StartsWith("Could not clear the WSDA: ", Status);
             Assert.True(Find<Button>(m_form, "downloadButton").Enabled);
+
+            StartDownload(false, 0);
+            WaitFor(() => Find<Button>(m_form, "downloadButton").Text == "Download");
+            Assert.StartsWith("Download failed: ", Status);
         }
 
         [Fact]

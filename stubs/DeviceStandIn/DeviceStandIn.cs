@@ -33,7 +33,6 @@ namespace DeviceStandIn
             m_password = password;
             m_listener = new HttpListener();
             m_listener.Prefixes.Add("http://" + address + ":80/");
-            m_listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
         }
 
         public void Start()
@@ -79,8 +78,10 @@ namespace DeviceStandIn
         private void Handle(HttpListenerContext context)
         {
             HttpListenerResponse response = context.Response;
-            HttpListenerBasicIdentity id = context.User == null ? null : context.User.Identity as HttpListenerBasicIdentity;
-            if (id == null || id.Name != m_login || id.Password != m_password)
+            // Basic authentication is checked here: Mono's own answer to a request without it was
+            // seen to leave the next request unanswered.
+            string login = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(m_login + ":" + m_password));
+            if (context.Request.Headers["Authorization"] != login)
             {
                 response.StatusCode = 401;
                 response.AddHeader("WWW-Authenticate", "Basic realm=\"WSDA\"");
