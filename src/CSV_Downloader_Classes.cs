@@ -26,11 +26,9 @@ namespace WSDA_Data_Downloader
             get { return m_data; }
             set
             {
-                // The old stream is closed before the new one is stored. The stream made on the
-                // next line is replaced at once.
+                // The old stream is closed before the new one is stored.
                 if (m_data != null)
                     m_data.Close();
-                m_data = new MemoryStream();
                 m_data = value;
             }
         }
