@@ -63,23 +63,21 @@ namespace WSDA_Data_Downloader
         {
             int count = channelListBox.Items.Count;
 
-            bool allChecked = false;
+            bool anyUnchecked = false;
 
             for (int i = 0; i < count; i++)
             {
                 if (!channelListBox.GetItemChecked(i))
                 {
                     //found one that is not checked.
-                    allChecked = true;
+                    anyUnchecked = true;
                     break;
                 }
             }
 
-            bool newChecked = allChecked;
-
             for (int i = 0; i < count; i++)
             {
-                channelListBox.SetItemChecked(i, newChecked);
+                channelListBox.SetItemChecked(i, anyUnchecked);
             }
         }
 
