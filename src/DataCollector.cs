@@ -95,8 +95,7 @@ namespace WSDA_Data_Downloader
                 foreach (Sensor sen in m_Sensors)
                 {
                     Boolean added = false;
-                    List<Channel> sensorChannels = sen.channels;
-                    foreach(Channel chan in sensorChannels)
+                    foreach(Channel chan in sen.channels)
                     {
                         // The same index is checked against every sensor, and a sensor is added
                         // only once even if several of its channels are selected.
