@@ -157,24 +157,17 @@ namespace WSDA_Data_Downloader
                         // The following values are optional in the config file and may not exist
                         // an empty string should be taken to mean null. Each one is read on its
                         // own, so a missing or malformed value leaves only itself at its default.
-                        try
-                        {
-                            unit = OptionalText(channel, "unit");
-                            unitSymbol = OptionalText(channel, "unitSymbol");
-                            Single parsed;
-                            String slopeVal = OptionalText(channel, "slope");
-                            if (Single.TryParse(slopeVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
-                                slope = parsed;
-                            String offsetVal = OptionalText(channel, "offset");
-                            if (Single.TryParse(offsetVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
-                                offset = parsed;
-                            lowerThresh = OptionalText(channel, "lower");
-                            upperThresh = OptionalText(channel, "upper");
-                        }
-                        catch (Exception e)
-                        {
-                            // Missing optional values keep their defaults
-                        }
+                        unit = OptionalText(channel, "unit");
+                        unitSymbol = OptionalText(channel, "unitSymbol");
+                        Single parsed;
+                        String slopeVal = OptionalText(channel, "slope");
+                        if (Single.TryParse(slopeVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+                            slope = parsed;
+                        String offsetVal = OptionalText(channel, "offset");
+                        if (Single.TryParse(offsetVal, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed))
+                            offset = parsed;
+                        lowerThresh = OptionalText(channel, "lower");
+                        upperThresh = OptionalText(channel, "upper");
 
                         dc.slope = slope;
                         dc.offset = offset;
